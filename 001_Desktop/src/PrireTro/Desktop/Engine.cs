@@ -72,7 +72,7 @@ namespace PrireTro.Desktop {
             // unique to this connection, so an earlier signature cannot be replayed.
             string nonce; using (var random = System.Security.Cryptography.RandomNumberGenerator.Create()) { var buffer = new byte[32]; random.GetBytes(buffer); nonce = BitConverter.ToString(buffer).Replace("-", "").ToLowerInvariant(); }
             var identity = Json.Obj(Call("hello", new Dictionary<string, object> { { "nonce", nonce } }));
-            if (Convert.ToInt32(identity["protocol"]) != 1) throw new InvalidOperationException("BACKEND_PROTOCOL_INVALID");
+            if (Convert.ToInt32(identity["schema"]) != 1) throw new InvalidOperationException("BACKEND_PROTOCOL_INVALID");
             // In service builds the backend must sign the nonce with the key matching the shipped
             // public key. Session builds rely on the process image path check above.
             if (!Build.Source) {
@@ -88,7 +88,7 @@ namespace PrireTro.Desktop {
                     var data = trace;
                     // needsStopConfirmation starts out true when the backend already reports
                     // running, so Stop later refuses to quietly ignore an engine it cannot reach.
-                    running = Convert.ToBoolean(data["running"]) && Convert.ToBoolean(data["ready"]); needsStopConfirmation = running;
+                    running = Convert.ToBoolean(data["running"]) && Convert.ToBoolean(data["posture"]); needsStopConfirmation = running;
                     heartbeat = new Timer(delegate {
                         // The timer never blocks on gate. If a request is in progress this tick is
                         // skipped, so heartbeats cannot queue up behind a slow start or stop.
@@ -130,7 +130,7 @@ namespace PrireTro.Desktop {
             // the pipe is closed rather than reused, since every later read would be misaligned
             // too.
             if (Convert.ToInt32(payload["id"]) != sequence) { ClosePipe(); throw new InvalidOperationException("ENGINE_RESPONSE_INVALID"); }
-            if (!Convert.ToBoolean(payload["ok"])) throw new InvalidOperationException(Json.Str(payload, "error", "ENGINE_REQUEST_FAILED"));
+            if (!Convert.ToBoolean(payload["ok"])) throw new InvalidOperationException(Json.Str(payload, "code", "ENGINE_REQUEST_FAILED"));
             return Json.Get(payload, "data");
         }
         internal void Start() {

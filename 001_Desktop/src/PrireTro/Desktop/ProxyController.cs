@@ -168,7 +168,7 @@ namespace PrireTro.Desktop
             // The serialize and deserialize round trip turns the scan result into plain
             // dictionaries and object arrays.
             Dictionary<string, object> scan = Json.Obj(Json.Codec.DeserializeObject(Json.Codec.Serialize(Windows.Scan())));
-            object[] known = (object[])scan["applications"];
+            object[] known = (object[])scan["items"];
             List<object> output = new List<object>();
             foreach (object value in apps)
             {
@@ -282,7 +282,7 @@ namespace PrireTro.Desktop
                     // therefore leaves the old proxy running.
                     Host.Trace("stop-previous-proxy", () => Stop()); Current(epoch);
                     Host.Trace("configure-upstream", () => Host.Engine.Port("/set_app_proxy", ProxyConfig(Json.Obj(next["proxy"])), true)); Current(epoch);
-                    int port = Host.Trace("configure-applications", () => Host.Engine.Port("/set_app_proxy_apps", new { app_list = rules }, false)); Current(epoch);
+                    int port = Host.Trace("configure-applications", () => Host.Engine.Port("/set_app_proxy_apps", new { apps = rules }, false)); Current(epoch);
                     Host.Trace("configure-mode", () => Host.Engine.Port("/set_proxy_mode", new { mode = mode == "isolation" ? "isolate" : "app" }, false)); Current(epoch);
                     Host.Trace("apply-system-proxy", () => Windows.ApplyProxy(port)); Current(epoch);
                     // State is committed only after every step succeeds. Saving with restore set
@@ -387,7 +387,7 @@ namespace PrireTro.Desktop
                 {
                     try
                     {
-                        int port = Host.Engine.Port("/set_app_proxy_apps", new { app_list = Rules(list) }, true); Current(epoch);
+                        int port = Host.Engine.Port("/set_app_proxy_apps", new { apps = Rules(list) }, true); Current(epoch);
                         // A returned port of 0 is treated as no routed applications, so the
                         // session stops and will not be restored.
                         if (port == 0) { Stop(); status = "idle"; restore = false; }
@@ -420,7 +420,7 @@ namespace PrireTro.Desktop
                 if (requested)
                 {
                     Dictionary<string, object> scan = Json.Obj(Json.Codec.DeserializeObject(Json.Codec.Serialize(Windows.Scan())));
-                    installed = ((object[])scan["applications"]).Select(Json.Obj).ToArray();
+                    installed = ((object[])scan["items"]).Select(Json.Obj).ToArray();
                     Current(epoch);
                 }
                 foreach (Dictionary<string, object> route in list.Select(Json.Obj))
@@ -458,7 +458,7 @@ namespace PrireTro.Desktop
                     {
                         Stop(); Current(epoch); Host.Engine.Ensure(false); Current(epoch); Host.Engine.Start(); Current(epoch); Host.Engine.Switch(UserId); Current(epoch);
                         Whitelist(claimed.ToArray()); Current(epoch);
-                        int port = Host.Engine.Port("/set_advanced_proxy", new { app_list = process }, true); Current(epoch);
+                        int port = Host.Engine.Port("/set_advanced_proxy", new { apps = process }, true); Current(epoch);
                         // The port and connection time are recorded only when at least one route
                         // is active. Otherwise the engine is stopped and left idle.
                         if (process.Count > 0) { Host.Engine.Port("/set_proxy_mode", new { mode = "app" }, false); Current(epoch); status = "connected"; RelayPort = port; connectedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(); }
