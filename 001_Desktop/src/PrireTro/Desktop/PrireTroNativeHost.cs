@@ -37,7 +37,10 @@ internal sealed class ProtectedStore {
                 // The same entropy bytes must be passed to Protect and Unprotect, or decryption
                 // fails.
                 byte[] plain = ProtectedData.Unprotect(cipher, Encoding.UTF8.GetBytes("com.priretro.desktop"), DataProtectionScope.CurrentUser);
-                return Json.Codec.DeserializeObject(Encoding.UTF8.GetString(plain));
+                // A stored null (Write(name, null) clears an entry) reads back as null; Mono's
+                // serializer refuses a bare "null" that the .NET Framework reads as null.
+                string text = Encoding.UTF8.GetString(plain);
+                return text == "null" ? null : Json.Codec.DeserializeObject(text);
             } catch (CryptographicException) { return fallback; }
         }
     }
