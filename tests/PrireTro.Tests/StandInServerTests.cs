@@ -66,6 +66,8 @@ namespace PrireTro.Tests {
             Assert.Equal(served, Json.Str(Json.Obj(Host.Store.Read("engine-resource", null)), "sha512"));
             Assert.Equal(Path.Combine(Host.DataRoot, "priretro-engine", "x64", served), Updates.EngineDirectory);
             Assert.Equal("NO_ENGINE_UPDATE", Error("prireTroEngine:apply"));
+            // Back to the bundled engine, so the next start of the helper finds the update again.
+            Host.Store.Write("engine-resource", null);
         }
     }
 }
