@@ -14,7 +14,7 @@ namespace PrireTro.ProxyService {
         internal string ExecutablePath { get; private set; }
         internal EngineProcess(string executable, string arguments, string root, string userStorage, string localUserStorage, string profile) {
             ExecutablePath = executable;
-            var start = new ProcessStartInfo(executable, arguments) { UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = root, RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = false };
+            var start = new ProcessStartInfo(executable, arguments) { UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = root, RedirectStandardOutput = true, RedirectStandardError = true };
             start.EnvironmentVariables["APPDATA"] = Path.GetDirectoryName(userStorage);
             start.EnvironmentVariables["LOCALAPPDATA"] = Path.GetDirectoryName(localUserStorage);
             start.EnvironmentVariables["USERPROFILE"] = profile;
