@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
 using System.IO.Pipes;
 using System.Net;
 using System.Runtime.InteropServices;
@@ -44,7 +45,7 @@ internal sealed class Broker : IDisposable {
 		lastContact=DateTime.UtcNow;
 		if(sessionOwner!=0){
 			owner=Process.GetProcessById(sessionOwner);
-			if(owner.SessionId==0||!string.Equals(owner.MainModule.FileName,PRODUCTION_CLIENT,StringComparison.OrdinalIgnoreCase)){owner.Dispose();owner=null;throw new UnauthorizedAccessException();}
+			if(owner.SessionId==0||!string.Equals(owner.MainModule.FileName,BrokerBuild.Development?PRODUCTION_CLIENT:Path.GetFullPath(Path.Combine(resources,"PrireTroNativeHost.exe")),StringComparison.OrdinalIgnoreCase)){owner.Dispose();owner=null;throw new UnauthorizedAccessException();}
 			ownerStart=owner.StartTime.ToUniversalTime().Ticks;
                 }
         }
@@ -283,7 +284,14 @@ internal EngineReply ParseEngineResponse(int status,string payload){
 					if(!File.Exists(hashPath)||(File.GetAttributes(hashPath)&FileAttributes.ReparsePoint)!=0)throw new InvalidOperationException("ENGINE_INTEGRITY_FAILED");
 					string expected=File.ReadAllText(hashPath,Encoding.UTF8).Trim();
 					if(!Regex.IsMatch(expected,"^[a-f0-9]{128}$",RegexOptions.IgnoreCase)||!new DirectoryInfo(directory).Name.StartsWith(expected,StringComparison.OrdinalIgnoreCase))throw new InvalidOperationException("ENGINE_INTEGRITY_FAILED");
+					// The folder, its hash file and archive are the requester's own; only the hash that the download server publishes vouches for them.
+					HttpWebRequest request=(HttpWebRequest)WebRequest.Create("https://downloads.example/assets/app/prod/engine/PrireTroEngine.zip.sha512");request.Proxy=null;request.AllowAutoRedirect=false;request.Timeout=10000;request.ReadWriteTimeout=10000;
+					string published;try{using(HttpWebResponse response=(HttpWebResponse)request.GetResponse())using(Stream body=response.GetResponseStream())published=ReadPayload(body,1024).Trim();}catch(WebException){throw new InvalidOperationException("ENGINE_INTEGRITY_FAILED");}
+					if(!published.Equals(expected,StringComparison.OrdinalIgnoreCase))throw new InvalidOperationException("ENGINE_INTEGRITY_FAILED");
 					using(SHA512 sha=SHA512.Create())using(FileStream package=File.OpenRead(Path.Combine(directory,"PrireTroEngine.zip"))){string actual=BitConverter.ToString(sha.ComputeHash(package)).Replace("-","").ToLowerInvariant();if(!actual.Equals(expected,StringComparison.OrdinalIgnoreCase))throw new InvalidOperationException("ENGINE_INTEGRITY_FAILED");}
+					// The engine and driver files that run must be the verified archive's own.
+					using(ZipArchive archive=new ZipArchive(File.OpenRead(Path.Combine(directory,"PrireTroEngine.zip")),ZipArchiveMode.Read))foreach(string name in new[]{"PrireTroEngine.exe","WinDivert.dll","WinDivert64.sys"}){ZipArchiveEntry entry=archive.GetEntry(name);if(entry==null)throw new InvalidOperationException("ENGINE_INTEGRITY_FAILED");
+						using(SHA512 sha=SHA512.Create())using(Stream packed=entry.Open())using(FileStream file=File.OpenRead(Path.Combine(directory,name)))if(Convert.ToBase64String(sha.ComputeHash(packed))!=Convert.ToBase64String(sha.ComputeHash(file)))throw new InvalidOperationException("ENGINE_INTEGRITY_FAILED");}
 				}
 			internal static void VerifyBundle(string directory){
 				foreach(KeyValuePair<string,string> declared in BrokerBuild.Hashes){

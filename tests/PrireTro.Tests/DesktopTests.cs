@@ -81,6 +81,16 @@ namespace PrireTro.Tests {
         }
 
         [Fact]
+        public void AppsLeaveTheRoutesOfAnAdvancedSessionAlone() {
+            Ok("appProxy:setAccount", new { userId = "grace" });
+            // A connected advanced session, which needs the service's engine to reach here.
+            foreach (var field in new[] { new[] { "status", "connected" }, new[] { "acceleratorMode", "advanced" } }) typeof(ProxyController).GetField(field[0], System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(Host.Proxy, field[1]);
+            var state = OkObj("appProxy:apps", new { applications = new object[0], onlyIfEmpty = false });
+            Assert.Equal("connected", state["status"]);
+            Assert.Equal("idle", OkObj("appProxy:disconnect", new { keep = false })["status"]);
+        }
+
+        [Fact]
         public void ConnectRefusesABadTargetBeforeAnyEngineWork() {
             Ok("appProxy:setAccount", new { userId = "erin" });
             Assert.Equal("APP_PROXY_UPSTREAM_INVALID", Error("appProxy:connect", new { input = (object)null }));

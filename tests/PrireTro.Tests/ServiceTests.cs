@@ -86,18 +86,34 @@ namespace PrireTro.Tests {
             Assert.Equal("ENGINE_FILES_MISSING", Assert.Throws<InvalidOperationException>(() => Broker.VerifyBundle(folder)).Message);
         }
 
-        [Fact]
-        public void DownloadedEngineMustAgreeWithItsHashFileAndFolder() {
-            byte[] package;
-            using (var memory = new MemoryStream()) { using (var zip = new ZipArchive(memory, ZipArchiveMode.Create)) zip.CreateEntry("PrireTroEngine.exe"); package = memory.ToArray(); }
+        static string Package(byte[] package) {
             string sha; using (var hash = SHA512.Create()) sha = BitConverter.ToString(hash.ComputeHash(package)).Replace("-", "").ToLowerInvariant();
             string folder = Copy(sha);
+            using (var zip = new ZipArchive(new MemoryStream(package))) foreach (var entry in zip.Entries) entry.ExtractToFile(Path.Combine(folder, entry.Name), true);
             File.WriteAllBytes(Path.Combine(folder, "PrireTroEngine.zip"), package);
             File.WriteAllText(Path.Combine(folder, "PrireTroEngine.zip.sha512"), sha + "\n");
+            return folder;
+        }
+
+        /// <summary>
+        /// Needs the download stand-in of stubs/servers.py, which ./run starts.
+        /// </summary>
+        [Fact]
+        public void DownloadedEngineMustBeThePublishedPackage() {
+            string folder; using (var client = new System.Net.WebClient()) folder = Package(client.DownloadData("https://downloads.example/assets/app/prod/engine/PrireTroEngine.zip"));
             Broker.VerifyDownloadedBundle(folder);
+            // A package that agrees with its own hash file and folder, but that the server did not publish.
+            byte[] own;
+            using (var memory = new MemoryStream()) { using (var zip = new ZipArchive(memory, ZipArchiveMode.Create)) foreach (var name in BrokerBuild.Hashes.Keys) zip.CreateEntry(name); own = memory.ToArray(); }
+            Assert.Equal("ENGINE_INTEGRITY_FAILED", Assert.Throws<InvalidOperationException>(() => Broker.VerifyDownloadedBundle(Package(own))).Message);
             string misnamed = Copy(Guid.NewGuid().ToString("N"));
             foreach (var name in new[] { "PrireTroEngine.zip", "PrireTroEngine.zip.sha512" }) File.Copy(Path.Combine(folder, name), Path.Combine(misnamed, name), true);
             Assert.Equal("ENGINE_INTEGRITY_FAILED", Assert.Throws<InvalidOperationException>(() => Broker.VerifyDownloadedBundle(misnamed)).Message);
+            // The published archive beside an engine that is not its own.
+            byte[] engine = File.ReadAllBytes(Path.Combine(folder, "PrireTroEngine.exe"));
+            File.AppendAllText(Path.Combine(folder, "PrireTroEngine.exe"), "x");
+            Assert.Equal("ENGINE_INTEGRITY_FAILED", Assert.Throws<InvalidOperationException>(() => Broker.VerifyDownloadedBundle(folder)).Message);
+            File.WriteAllBytes(Path.Combine(folder, "PrireTroEngine.exe"), engine);
             File.AppendAllText(Path.Combine(folder, "PrireTroEngine.zip"), "x");
             Assert.Equal("ENGINE_INTEGRITY_FAILED", Assert.Throws<InvalidOperationException>(() => Broker.VerifyDownloadedBundle(folder)).Message);
             File.Delete(Path.Combine(folder, "WinDivert64.sys"));

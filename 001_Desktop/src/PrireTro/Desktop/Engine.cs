@@ -43,7 +43,7 @@ namespace PrireTro.Desktop {
                     pipeName = sessionPipe;
                     try {
                         var sessionStart = new ProcessStartInfo(backend, "--session " + Process.GetCurrentProcess().Id + " " + pipeName) { UseShellExecute = true, Verb = "runas", WindowStyle = ProcessWindowStyle.Hidden };
-                        Process.Start(sessionStart);
+                        using (Process.Start(sessionStart)) { }
                     } catch { throw new InvalidOperationException("ENGINE_PERMISSION_CANCELLED"); }
                 } else {
                     // The service start failure is only escalated to an elevated --start when
@@ -56,6 +56,8 @@ namespace PrireTro.Desktop {
                     }
                 }
                 try {
+                    // A pipe that a failed request left disconnected is closed with its heartbeat first.
+                    ClosePipe();
                     pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.Asynchronous, System.Security.Principal.TokenImpersonationLevel.Impersonation);
                     pipe.Connect(15000);
                     var trace = Host.Trace<Dictionary<string, object>>("check-backend-identity", delegate {
@@ -233,7 +235,7 @@ namespace PrireTro.Desktop {
                 return System.Linq.Enumerable.First(Forwards(), delegate(object item) { return Convert.ToInt32(Json.Obj(item)["port"]) == port; });
             }
         }
-        internal void DeleteForward(int port) { if (port < 1 || port > 65535) throw new InvalidOperationException("INVALID_PROXY_PORT"); Request("/del_proxy?port=" + port); var metadata = Metadata(); metadata.Remove(user + ":" + port); Host.Store.Write("forwards", metadata); }
+        internal void DeleteForward(int port) { if (port < 1 || port > 65535) throw new InvalidOperationException("INVALID_PROXY_PORT"); lock (gate) { Request("/del_proxy?port=" + port); var metadata = Metadata(); metadata.Remove(user + ":" + port); Host.Store.Write("forwards", metadata); } }
         /// <summary>
         /// At most 1000 ports are allowed per call. Ports are deleted one at a time, so an invalid
         /// port stops the loop after earlier ones are already deleted.

@@ -45,9 +45,10 @@ namespace PrireTro.Desktop
         internal int? RelayPort { get; private set; }
         /// <summary>
         /// Bumping the generation makes every operation holding an older epoch fail at its next
-        /// Current check. Disposing the guard stops it from reapplying the system proxy.
+        /// Current check. Disposing the guard stops it from reapplying the system proxy; the guard is
+        /// taken in one step, as Cancel runs off the gate.
         /// </summary>
-        internal void Cancel() { Interlocked.Increment(ref generation); if (guard != null) { guard.Dispose(); guard = null; } }
+        internal void Cancel() { Interlocked.Increment(ref generation); Timer current = Interlocked.Exchange(ref guard, null); if (current != null) current.Dispose(); }
         /// <summary>
         /// Guard used between steps. It fails while an update is being applied, when the caller's
         /// epoch is stale, or when no account is signed in.
@@ -303,7 +304,7 @@ namespace PrireTro.Desktop
         }
         private void Guard(int epoch)
         {
-            if (guard != null) guard.Dispose();
+            Timer previous = Interlocked.Exchange(ref guard, null); if (previous != null) previous.Dispose();
             guard = new Timer(delegate
             {
                 // A tick is skipped if the gate is busy, so timer threads never queue behind long
@@ -321,7 +322,7 @@ namespace PrireTro.Desktop
         }
         private void Stop()
         {
-            if (guard != null) { guard.Dispose(); guard = null; }
+            Timer current = Interlocked.Exchange(ref guard, null); if (current != null) current.Dispose();
             Exception cleanup = null;
             // The system proxy is cleared before the engine stops so no application is left
             // pointing at a dead relay. An engine stop error is rethrown only if the clear
@@ -383,7 +384,9 @@ namespace PrireTro.Desktop
                 // The whole list is validated for rules and the 200 limit even when nothing
                 // changed.
                 Rules(list);
-                if (status == "connected")
+                // Only a simple session routes the configured applications; an advanced one keeps its
+                // routes.
+                if (status == "connected" && acceleratorMode == "simple")
                 {
                     try
                     {
