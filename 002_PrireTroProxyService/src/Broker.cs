@@ -288,10 +288,11 @@ internal EngineReply ParseEngineResponse(int status,string payload){
 					HttpWebRequest request=(HttpWebRequest)WebRequest.Create("https://downloads.example/assets/app/prod/engine/PrireTroEngine.zip.sha512");request.Proxy=null;request.AllowAutoRedirect=false;request.Timeout=10000;request.ReadWriteTimeout=10000;
 					string published;try{using(HttpWebResponse response=(HttpWebResponse)request.GetResponse())using(Stream body=response.GetResponseStream())published=ReadPayload(body,1024).Trim();}catch(WebException){throw new InvalidOperationException("ENGINE_INTEGRITY_FAILED");}
 					if(!published.Equals(expected,StringComparison.OrdinalIgnoreCase))throw new InvalidOperationException("ENGINE_INTEGRITY_FAILED");
-					using(SHA512 sha=SHA512.Create())using(FileStream package=File.OpenRead(Path.Combine(directory,"PrireTroEngine.zip"))){string actual=BitConverter.ToString(sha.ComputeHash(package)).Replace("-","").ToLowerInvariant();if(!actual.Equals(expected,StringComparison.OrdinalIgnoreCase))throw new InvalidOperationException("ENGINE_INTEGRITY_FAILED");}
-					// The engine and driver files that run must be the verified archive's own.
-					using(ZipArchive archive=new ZipArchive(File.OpenRead(Path.Combine(directory,"PrireTroEngine.zip")),ZipArchiveMode.Read))foreach(string name in new[]{"PrireTroEngine.exe","WinDivert.dll","WinDivert64.sys"}){ZipArchiveEntry entry=archive.GetEntry(name);if(entry==null)throw new InvalidOperationException("ENGINE_INTEGRITY_FAILED");
-						using(SHA512 sha=SHA512.Create())using(Stream packed=entry.Open())using(FileStream file=File.OpenRead(Path.Combine(directory,name)))if(Convert.ToBase64String(sha.ComputeHash(packed))!=Convert.ToBase64String(sha.ComputeHash(file)))throw new InvalidOperationException("ENGINE_INTEGRITY_FAILED");}
+					using(SHA512 sha=SHA512.Create())using(FileStream package=File.OpenRead(Path.Combine(directory,"PrireTroEngine.zip"))){string actual=BitConverter.ToString(sha.ComputeHash(package)).Replace("-","").ToLowerInvariant();if(!actual.Equals(expected,StringComparison.OrdinalIgnoreCase))throw new InvalidOperationException("ENGINE_INTEGRITY_FAILED");
+						// The engine and driver files that run must be the verified archive's own, read from the same open archive, which no one can write meanwhile.
+						package.Position=0;
+						using(ZipArchive archive=new ZipArchive(package,ZipArchiveMode.Read,true))foreach(string name in BrokerBuild.Hashes.Keys){ZipArchiveEntry entry=archive.GetEntry(name);if(entry==null)throw new InvalidOperationException("ENGINE_INTEGRITY_FAILED");
+							using(Stream packed=entry.Open())using(FileStream file=File.OpenRead(Path.Combine(directory,name)))if(Convert.ToBase64String(sha.ComputeHash(packed))!=Convert.ToBase64String(sha.ComputeHash(file)))throw new InvalidOperationException("ENGINE_INTEGRITY_FAILED");}}
 				}
 			internal static void VerifyBundle(string directory){
 				foreach(KeyValuePair<string,string> declared in BrokerBuild.Hashes){
