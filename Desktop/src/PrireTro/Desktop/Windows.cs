@@ -134,16 +134,14 @@ namespace PrireTro.Desktop {
                             Marshal.SizeOf(typeof(ProcessInfo)), out returned) != 0 ||
                         info.ParentProcessId.ToInt64() != parent ||
                         current.SessionId != candidate.SessionId) return false;
-                    var cargoRunHost = @"D:\Projects\obrozo_linker\apps\tauri\src-tauri\target\release\PrireTro.exe";
-                    var testBuildHost = @"D:\Projects\obrozo_linker\apps\tauri\src-tauri\target\debug\priretro-desktop.exe";
-                    // A source build accepts only its fixed release host, or the debug host below;
+                    // A source build accepts only its fixed release host, or its fixed debug host;
                     // an installed build expects PrireTro.exe one directory above this helper's
                     // base directory.
-                    var productionHost = Build.Source ? cargoRunHost : Path.GetFullPath(Path.Combine(
+                    var productionHost = Build.Source ? Build.MainExecutable : Path.GetFullPath(Path.Combine(
                         AppDomain.CurrentDomain.BaseDirectory, "..", "PrireTro.exe"));
                     return candidate.MainModule.FileName.Equals(productionHost, StringComparison.OrdinalIgnoreCase) ||
                         (Build.Source && candidate.MainModule.FileName
-                            .Equals(testBuildHost, StringComparison.OrdinalIgnoreCase));
+                            .Equals(Build.DebugExecutable, StringComparison.OrdinalIgnoreCase));
                 }
             }
         }
@@ -227,7 +225,7 @@ namespace PrireTro.Desktop {
             // The default values fix both the allowed keys and their types: a patch key must
             // already exist here and its value must have the same runtime type, such as bool for
             // launchAtLogin.
-            var defaults = Json.Obj(Json.Codec.DeserializeObject("{\"launchAtLogin\":false,\"minimizeOnClose\":true,\"connectionNotifications\":false,\"proxyBypassList\":\"localhost;127.*;192.168.*;10.*;172.16.*;172.17.*;172.18.*;172.19.*;172.20.*;172.21.*;172.22.*;172.23.*;172.24.*;172.25.*;172.26.*;172.27.*;172.28.*;172.29.*;172.30.*;172.31.*\"}"));
+            var defaults = Json.Obj(Json.Codec.DeserializeObject(Build.DefaultSettings));
             // Settings shares the scan lock, so reads and writes of the settings store are
             // serialized against each other and against a running scan.
             lock(ScanGate){
@@ -340,7 +338,7 @@ namespace PrireTro.Desktop {
             } catch {}
         }
         static string Product(string name,string identity){
-            var products=(object[])Json.Codec.DeserializeObject(@"[{""name"":""Gemini"",""names"":[""gemini"",""google gemini""],""identifiers"":[""com.google.gemini.windows""]},{""name"":""ChatGPT"",""names"":[""chatgpt"",""chatgpt desktop""],""identifiers"":[""com.openai.chat"",""com.openai.chatgpt"",""openai.chatgpt"",""openai.chatgpt-desktop""]},{""name"":""Codex"",""names"":[""codex"",""openai codex""],""identifiers"":[""com.openai.codex"",""openai.codex"",""openai.codex_2p2nqsd0c76g0""]},{""name"":""Claude"",""names"":[""claude"",""claude desktop""],""identifiers"":[""anthropic.claude"",""com.anthropic.claudefordesktop"",""com.anthropic.claude"",""claude""]},{""name"":""Anthropic"",""names"":[""anthropic desktop""],""identifiers"":[""com.anthropic.desktop""]},{""name"":""Cursor"",""names"":[""cursor"",""cursor ai ide""],""identifiers"":[""com.todesktop.230313mzl4w4u92""]},{""name"":""Antigravity"",""names"":[""antigravity"",""google antigravity""],""identifiers"":[]},{""name"":""Grok Bot"",""names"":[""grok bot"",""grokbot""],""identifiers"":[]},{""name"":""Grok"",""names"":[""grok"",""grok ai""],""identifiers"":[""com.x.ai.grok"",""x.ai.grok""]},{""name"":""Manus"",""names"":[""manus"",""manus ai""],""identifiers"":[""com.manus.desktop""]},{""name"":""Midjourney"",""names"":[""midjourney"",""midjourney desktop""],""identifiers"":[""com.midjourney.desktop""]},{""name"":""Muse"",""names"":[""muse"",""muse ai""],""identifiers"":[""com.muse.ai""]},{""name"":""Windsurf"",""names"":[""windsurf"",""windsurf editor""],""identifiers"":[""com.codeium.windsurf"",""com.exafunction.windsurf""]},{""name"":""Trae"",""names"":[""trae"",""trae cn""],""identifiers"":[""trae"",""com.trae.app"",""com.trae.app.cn""]},{""name"":""Cherry Studio"",""names"":[""cherry studio"",""cherrystudio""],""identifiers"":[""com.kangfenmao.cherry-studio""]},{""name"":""Chatbox"",""names"":[""chatbox"",""chatbox ai""],""identifiers"":[""xyz.chatboxapp.app""]},{""name"":""LM Studio"",""names"":[""lm studio"",""lmstudio""],""identifiers"":[""ai.elementlabs.lmstudio""]},{""name"":""Ollama"",""names"":[""ollama"",""ollama app""],""identifiers"":[""com.electron.ollama"",""com.ollama.ollama""]},{""name"":""Jan"",""names"":[""jan""],""identifiers"":[""jan"",""com.jan.ai""]},{""name"":""Perplexity"",""names"":[""perplexity"",""perplexity ai""],""identifiers"":[""ai.perplexity.mac""]},{""name"":""Poe"",""names"":[""poe""],""identifiers"":[""com.quora.poe""]}]");
+            var products=(object[])Json.Codec.DeserializeObject(Build.ApplicationCatalog);
             // Names are compared with case ignored, .exe and .lnk removed, and spaces, underscores
             // and hyphens stripped, so "Chat-GPT Desktop.exe" compacts to "chatgptdesktop".
             string compact=Regex.Replace(name.ToLowerInvariant().Replace(".exe","").Replace(".lnk",""),@"[\s_-]+","");
@@ -414,75 +412,7 @@ namespace PrireTro.Desktop {
             // scan instead of starting several.
             if (cachedScan != null && DateTime.UtcNow-scannedAt < TimeSpan.FromSeconds(10)) return cachedScan;
             bool incomplete=false;var found=new Dictionary<string,Dictionary<string,object>>(StringComparer.OrdinalIgnoreCase);var directories=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            try {string result=PowerShell(@"
-$ErrorActionPreference = 'Stop'
-$ProgressPreference = 'SilentlyContinue'
-[Console]::OutputEncoding = New-Object System.Text.UTF8Encoding($false)
-$items = New-Object 'System.Collections.Generic.List[object]'
-$partial = $false
-$sources = 0
-$keys = @(
-  'HKCU:\Software\Microsoft\Windows\CurrentVersion\Uninstall',
-  'HKCU:\Software\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall',
-  'HKLM:\Software\Microsoft\Windows\CurrentVersion\Uninstall',
-  'HKLM:\Software\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall'
-)
-foreach ($key in $keys) {
-  try {
-    if (!(Test-Path -LiteralPath $key)) { continue }
-    foreach ($entry in (Get-ItemProperty -Path ($key + '\*') -ErrorAction Stop)) {
-      if (!$entry.DisplayName) { continue }
-      $targetPath = [Environment]::ExpandEnvironmentVariables([string]$entry.DisplayIcon)
-      if ($targetPath -match '^""([^""]+)""') { $targetPath = $Matches[1] }
-      else { $targetPath = $targetPath -replace ',\s*-?\d+$', '' }
-      $items.Add(@{ name = [string]$entry.DisplayName; path = $targetPath; location = [Environment]::ExpandEnvironmentVariables([string]$entry.InstallLocation) })
-    }
-    $sources++
-  } catch { $partial = $true }
-}
-$shortcutRoots = @(
-  [Environment]::GetFolderPath('Programs'),
-  [Environment]::GetFolderPath('CommonPrograms'),
-  [Environment]::GetFolderPath('DesktopDirectory'),
-  [Environment]::GetFolderPath('CommonDesktopDirectory')
-)
-try {
-  $wsh = New-Object -ComObject WScript.Shell
-  foreach ($root in $shortcutRoots) {
-    if (!$root -or !(Test-Path -LiteralPath $root)) { continue }
-    try {
-      foreach ($link in (Get-ChildItem -LiteralPath $root -Filter '*.lnk' -Recurse -File -ErrorAction Stop)) {
-        try {
-          $shortcut = $wsh.CreateShortcut($link.FullName)
-          $items.Add(@{ name = $link.BaseName; path = [Environment]::ExpandEnvironmentVariables($shortcut.TargetPath); location = [string]$shortcut.WorkingDirectory })
-        } catch { $partial = $true }
-      }
-      $sources++
-    } catch { $partial = $true }
-  }
-  [Runtime.InteropServices.Marshal]::FinalReleaseComObject($wsh) | Out-Null
-} catch { $partial = $true }
-try {
-  # Current user only: no elevation and no access to other users' packages.
-  foreach ($package in (Get-AppxPackage -ErrorAction Stop)) {
-    if ($package.Name -notmatch '(?i)antigravity|gemini|grok|manus|midjourney|anthropic|muse|chatgpt|codex|claude|cursor|windsurf|trae|cherry|chatbox|lmstudio|ollama|perplexity|quora') { continue }
-    try {
-      $manifest = Get-AppxPackageManifest -Package $package.PackageFullName -ErrorAction Stop
-      # Codex Store package's user-facing desktop application is named ChatGPT.exe;
-      # its internal command runner is grouped underneath this desktop entry later.
-      $isCodex = $package.Name -match '(?i)codex'
-      foreach ($entry in $manifest.SelectNodes(""//*[local-name()='Application']"")) {
-        $exe = [string]$entry.Executable
-        if (!$exe -or $exe -match '\$') { continue }
-        if ($isCodex -and [IO.Path]::GetFileName($exe) -notmatch '(?i)^ChatGPT\.exe$') { continue }
-        $items.Add(@{ name = [string]$package.Name; path = (Join-Path $package.InstallLocation $exe); identifier = [string]$package.Name; packaged = $true })
-      }
-    } catch { $partial = $true }
-  }
-  $sources++
-} catch { $partial = $true }
-@{ items = @($items.ToArray()); incomplete = $partial; sources = $sources } | ConvertTo-Json -Depth 4 -Compress
-",20000);var value=Json.Obj(Json.Codec.DeserializeObject(result));incomplete=Convert.ToBoolean(value["incomplete"]);
+            try {string result=PowerShell(Build.DiscoveryScript,20000);var value=Json.Obj(Json.Codec.DeserializeObject(result));incomplete=Convert.ToBoolean(value["incomplete"]);
                 foreach(object itemValue in (object[])value["items"]){var item=Json.Obj(itemValue);string target=Json.Str(item,"path","");string product=Product(Json.Str(item,"name",""),Json.Str(item,"identifier",""));
                     // Uninstallers, updaters, setup programs, helpers and launchers are skipped
                     // even when their name matches a product.
@@ -496,7 +426,7 @@ try {
             directories.Add(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles));
             directories.Add(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86));
             directories.Add(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"Programs"));
-            foreach (object productValue in (object[])Json.Codec.DeserializeObject(@"[{""name"":""Gemini"",""names"":[""gemini"",""google gemini""],""identifiers"":[""com.google.gemini.windows""]},{""name"":""ChatGPT"",""names"":[""chatgpt"",""chatgpt desktop""],""identifiers"":[""com.openai.chat"",""com.openai.chatgpt"",""openai.chatgpt"",""openai.chatgpt-desktop""]},{""name"":""Codex"",""names"":[""codex"",""openai codex""],""identifiers"":[""com.openai.codex"",""openai.codex"",""openai.codex_2p2nqsd0c76g0""]},{""name"":""Claude"",""names"":[""claude"",""claude desktop""],""identifiers"":[""anthropic.claude"",""com.anthropic.claudefordesktop"",""com.anthropic.claude"",""claude""]},{""name"":""Anthropic"",""names"":[""anthropic desktop""],""identifiers"":[""com.anthropic.desktop""]},{""name"":""Cursor"",""names"":[""cursor"",""cursor ai ide""],""identifiers"":[""com.todesktop.230313mzl4w4u92""]},{""name"":""Antigravity"",""names"":[""antigravity"",""google antigravity""],""identifiers"":[]},{""name"":""Grok Bot"",""names"":[""grok bot"",""grokbot""],""identifiers"":[]},{""name"":""Grok"",""names"":[""grok"",""grok ai""],""identifiers"":[""com.x.ai.grok"",""x.ai.grok""]},{""name"":""Manus"",""names"":[""manus"",""manus ai""],""identifiers"":[""com.manus.desktop""]},{""name"":""Midjourney"",""names"":[""midjourney"",""midjourney desktop""],""identifiers"":[""com.midjourney.desktop""]},{""name"":""Muse"",""names"":[""muse"",""muse ai""],""identifiers"":[""com.muse.ai""]},{""name"":""Windsurf"",""names"":[""windsurf"",""windsurf editor""],""identifiers"":[""com.codeium.windsurf"",""com.exafunction.windsurf""]},{""name"":""Trae"",""names"":[""trae"",""trae cn""],""identifiers"":[""trae"",""com.trae.app"",""com.trae.app.cn""]},{""name"":""Cherry Studio"",""names"":[""cherry studio"",""cherrystudio""],""identifiers"":[""com.kangfenmao.cherry-studio""]},{""name"":""Chatbox"",""names"":[""chatbox"",""chatbox ai""],""identifiers"":[""xyz.chatboxapp.app""]},{""name"":""LM Studio"",""names"":[""lm studio"",""lmstudio""],""identifiers"":[""ai.elementlabs.lmstudio""]},{""name"":""Ollama"",""names"":[""ollama"",""ollama app""],""identifiers"":[""com.electron.ollama"",""com.ollama.ollama""]},{""name"":""Jan"",""names"":[""jan""],""identifiers"":[""jan"",""com.jan.ai""]},{""name"":""Perplexity"",""names"":[""perplexity"",""perplexity ai""],""identifiers"":[""ai.perplexity.mac""]},{""name"":""Poe"",""names"":[""poe""],""identifiers"":[""com.quora.poe""]}]"))
+            foreach (object productValue in (object[])Json.Codec.DeserializeObject(Build.ApplicationCatalog))
                 directories.Add(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),Json.Str(Json.Obj(productValue),"name","")));
             var pending=new Queue<Tuple<string,int>>();
             // Drive roots are never queued, so the walk cannot cover a whole volume.
