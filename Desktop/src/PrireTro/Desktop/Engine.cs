@@ -48,7 +48,7 @@ namespace PrireTro.Desktop {
                 } else {
                     // The service start failure is only escalated to an elevated --start when
                     // repair is set. Otherwise the connect below reports the failure.
-                    try { Windows.Execute("sc.exe", "start PrireTroProxy", 15000); } catch {
+                    try { Windows.Execute("sc.exe", "start " + Build.ServiceName, 15000); } catch {
                         if (repair) {
                             var serviceStart = new ProcessStartInfo(backend, "--start") { UseShellExecute = true, Verb = "runas", WindowStyle = ProcessWindowStyle.Hidden };
                             using (var elevated = Process.Start(serviceStart)) if (!elevated.WaitForExit(30000) || elevated.ExitCode != 0) throw new InvalidOperationException("ENGINE_SERVICE_START_FAILED");
@@ -67,14 +67,14 @@ namespace PrireTro.Desktop {
                     // expected backend.
                     if (!GetNamedPipeServerProcessId(pipe.SafePipeHandle, out serverPid)) throw new InvalidOperationException("BACKEND_IDENTITY_INVALID");
                     if (Build.Source && !Windows.ProcessImagePath(serverPid).Equals(backend, StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("BACKEND_IDENTITY_INVALID");
-                    if (!Build.Source) Windows.ValidateServicePipeServer("PrireTroProxy", backend, serverPid);
+                    if (!Build.Source) Windows.ValidateServicePipeServer(Build.ServiceName, backend, serverPid);
                     reader = new StreamReader(pipe, new UTF8Encoding(false), false, 4096, true);
                     writer = new StreamWriter(pipe, new UTF8Encoding(false), 4096, true) { AutoFlush = true };
             // A fresh 32-byte nonce, as 64 lowercase hex characters, makes each signed hello reply
             // unique to this connection, so an earlier signature cannot be replayed.
             string nonce; using (var random = System.Security.Cryptography.RandomNumberGenerator.Create()) { var buffer = new byte[32]; random.GetBytes(buffer); nonce = BitConverter.ToString(buffer).Replace("-", "").ToLowerInvariant(); }
             var identity = Json.Obj(Call("hello", new Dictionary<string, object> { { "nonce", nonce } }));
-            if (Convert.ToInt32(identity["schema"]) != 1) throw new InvalidOperationException("BACKEND_PROTOCOL_INVALID");
+            if (Convert.ToInt32(identity["schema"]) != Build.ProtocolVersion) throw new InvalidOperationException("BACKEND_PROTOCOL_INVALID");
             // In service builds the backend must sign the nonce with the key matching the shipped
             // public key. Session builds rely on the process image path check above.
             if (!Build.Source) {

@@ -36,7 +36,7 @@ internal sealed class ProtectedStore {
             try {
                 // The same entropy bytes must be passed to Protect and Unprotect, or decryption
                 // fails.
-                byte[] plain = ProtectedData.Unprotect(cipher, Encoding.UTF8.GetBytes("com.priretro.desktop"), DataProtectionScope.CurrentUser);
+                byte[] plain = ProtectedData.Unprotect(cipher, Encoding.UTF8.GetBytes(Build.AppId), DataProtectionScope.CurrentUser);
                 // A stored null (Write(name, null) clears an entry) reads back as null; Mono's
                 // serializer refuses a bare "null" that the .NET Framework reads as null.
                 string text = Encoding.UTF8.GetString(plain);
@@ -46,7 +46,7 @@ internal sealed class ProtectedStore {
     }
     internal void Write(string name, object value) {
         lock (gate) {
-            byte[] protectedBytes = ProtectedData.Protect(Encoding.UTF8.GetBytes(Json.Codec.Serialize(value)), Encoding.UTF8.GetBytes("com.priretro.desktop"), DataProtectionScope.CurrentUser);
+            byte[] protectedBytes = ProtectedData.Protect(Encoding.UTF8.GetBytes(Json.Codec.Serialize(value)), Encoding.UTF8.GetBytes(Build.AppId), DataProtectionScope.CurrentUser);
             string path = PathFor(name);
             string pending = path + ".pending";
             if (File.Exists(path) && (File.GetAttributes(path) & FileAttributes.ReparsePoint) != 0) throw new InvalidOperationException("INVALID_STORE");

@@ -24,7 +24,7 @@ namespace PrireTro.Desktop {
    get {
     var current = Host.Store.Read("engine-resource", null) as Dictionary<string, object>;
     var sha = current == null ? "" : Json.Str(current, "sha512", "");
-    if (current != null && Json.Str(current, "appVersion", "") == "1.0.0" && ValidHash(sha)) {
+    if (current != null && Json.Str(current, "appVersion", "") == Build.Version && ValidHash(sha)) {
      string folder = EngineFolder(sha);
      if (engineFiles.All(f => File.Exists(Path.Combine(folder, f)))) return folder;
     }
@@ -40,11 +40,11 @@ namespace PrireTro.Desktop {
    if (restored) return; restored = true;
    var pending = Host.Store.Read("engine-pending", null) as Dictionary<string, object>;
    var pendingHash = pending == null ? "" : Json.Str(pending, "sha512", "");
-   if (pending != null && Json.Str(pending, "appVersion", "") == "1.0.0" && ValidHash(pendingHash) && File.Exists(Path.Combine(EngineFolder(pendingHash), "PrireTroEngine.zip"))) { pendingEngine = EngineFolder(pendingHash); Engine(new { status = "downloaded", source = "remote", sha512 = pendingHash, applyNow = true }); }
+   if (pending != null && Json.Str(pending, "appVersion", "") == Build.Version && ValidHash(pendingHash) && File.Exists(Path.Combine(EngineFolder(pendingHash), "PrireTroEngine.zip"))) { pendingEngine = EngineFolder(pendingHash); Engine(new { status = "downloaded", source = "remote", sha512 = pendingHash, applyNow = true }); }
    var pendingApp = Host.Store.Read("app-update", null) as Dictionary<string, object>;
    Version installedAppVersion, pendingAppVersion;
    var version = pendingApp == null ? "" : Json.Str(pendingApp, "version", ""); var hash = pendingApp == null ? "" : Json.Str(pendingApp, "sha512", "");
-   if (Version.TryParse(version, out pendingAppVersion) && Version.TryParse("1.0.0", out installedAppVersion) && pendingAppVersion > installedAppVersion && Regex.IsMatch(version, @"^\d+\.\d+\.\d+$") && ValidHash(hash)) {
+   if (Version.TryParse(version, out pendingAppVersion) && Version.TryParse(Build.Version, out installedAppVersion) && pendingAppVersion > installedAppVersion && Regex.IsMatch(version, @"^\d+\.\d+\.\d+$") && ValidHash(hash)) {
     string file = Path.Combine(Host.DataRoot, "updates", version, InstallerName);
     if (File.Exists(file)) { downloadedInstaller = file; downloadedVersion = version; downloadedHash = hash; App(new { status = "downloaded", updateInfo = new { version = version }, applyNow = true }); }
    }
@@ -106,7 +106,7 @@ namespace PrireTro.Desktop {
    if (Build.Source || Host.Validation) throw new InvalidOperationException("FRONTEND_UPDATE_UNAVAILABLE");
    byte[] bytes = Download("https://downloads.example/assets/app/prod/frontend/frontend.pack", 67108864);
    lifetime.Token.ThrowIfCancellationRequested();
-   string folder = Path.Combine(Host.DataRoot, "frontend-updates", "v2", "1.0.0");
+   string folder = Path.Combine(Host.DataRoot, "frontend-updates", "v2", Build.Version);
    Directory.CreateDirectory(folder);
    string id = Guid.NewGuid().ToString("N");
    using (var stream = new FileStream(Path.Combine(folder, id + ".download"), FileMode.CreateNew, FileAccess.Write)) stream.Write(bytes, 0, bytes.Length);
@@ -136,7 +136,7 @@ namespace PrireTro.Desktop {
     if (Path.GetFullPath(folder).TrimEnd('\\').Equals(installed, StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("ENGINE_INTEGRITY_FAILED");
     foreach (KeyValuePair<string, byte[]> item in files) { string target = Path.Combine(folder, item.Key); if (File.Exists(target) && (File.GetAttributes(target) & FileAttributes.ReparsePoint) != 0) throw new InvalidOperationException("ENGINE_INTEGRITY_FAILED"); File.WriteAllBytes(target, item.Value); }
     File.WriteAllBytes(package, bytes); File.WriteAllText(package + ".sha512", sha);
-    pendingEngine = folder; Host.Store.Write("engine-pending", new { appVersion = "1.0.0", sha512 = sha }); Engine(new { status = "downloaded", source = "remote", sha512 = sha, applyNow = true });
+    pendingEngine = folder; Host.Store.Write("engine-pending", new { appVersion = Build.Version, sha512 = sha }); Engine(new { status = "downloaded", source = "remote", sha512 = sha, applyNow = true });
    } catch (Exception error) { if (!closed) Engine(new { status = "error", error = ErrorCode(error, "ENGINE_UPDATE_FAILED"), applyNow = pendingEngine != null }); }
   }
   internal static object ApplyEngine() {
@@ -149,7 +149,7 @@ namespace PrireTro.Desktop {
      object previous = null;
      bool switched = false;
      try { VerifyPendingEngine(pendingEngine); Host.Proxy.StopForUpdate(); lifetime.Token.ThrowIfCancellationRequested(); previous = Host.Store.Read("engine-resource", null);
-      Host.Store.Write("engine-resource", new { appVersion = "1.0.0", sha512 = Path.GetFileName(pendingEngine) }); switched = true; Host.Store.Write("engine-pending", null); pendingEngine = null; Engine(new { status = "applied", source = "remote" }); }
+      Host.Store.Write("engine-resource", new { appVersion = Build.Version, sha512 = Path.GetFileName(pendingEngine) }); switched = true; Host.Store.Write("engine-pending", null); pendingEngine = null; Engine(new { status = "applied", source = "remote" }); }
      catch (Exception error) { string code = ErrorCode(error, "ENGINE_APPLY_FAILED"); try { if (switched) Host.Store.Write("engine-resource", previous); if (code == "ENGINE_INTEGRITY_FAILED") { pendingEngine = null; Host.Store.Write("engine-pending", null); } } catch { code = "ENGINE_APPLY_FAILED"; } if (!closed) Engine(new { status = "error", error = code, applyNow = pendingEngine != null }); }
     });
     return engineState;
@@ -163,7 +163,7 @@ namespace PrireTro.Desktop {
     string manifest = Encoding.UTF8.GetString(Download("https://downloads.example/assets/app/prod/latest.yml", 65536));
     string version = Regex.Match(manifest, @"(?m)^version:\s*([^\s]+)").Groups[1].Value.Trim('"', '\'');
     Version available, installed;
-    if (!Regex.IsMatch(version, @"^\d+\.\d+\.\d+$") || !Version.TryParse(version, out available) || !Version.TryParse("1.0.0", out installed)) throw new InvalidOperationException("INVALID_UPDATE_MANIFEST");
+    if (!Regex.IsMatch(version, @"^\d+\.\d+\.\d+$") || !Version.TryParse(version, out available) || !Version.TryParse(Build.Version, out installed)) throw new InvalidOperationException("INVALID_UPDATE_MANIFEST");
     if (available <= installed) { downloadedInstaller = null; Host.Store.Write("app-update", null); App(new { status = "not-available" }); return; }
     string path = Regex.Match(manifest, @"(?m)^path:\s*([^\s]+)").Groups[1].Value.Trim('"', '\'');
     if (path != InstallerName) throw new InvalidOperationException("UPDATE_CHANNEL_MISMATCH");

@@ -333,7 +333,7 @@ namespace PrireTro.Desktop {
                 // markup is PowerShell-quoted, so the two kinds of escaping apply in that order.
                 string message=SecurityElement.Escape(connected?Host.T("已连接"):Host.T("未连接"));
                 string xml="<toast><visual><binding template='ToastGeneric'><text>AI LINKER</text><text>"+message+"</text></binding></visual></toast>";
-                string script="$ErrorActionPreference='Stop'; [Windows.UI.Notifications.ToastNotificationManager, Windows.UI.Notifications, ContentType=WindowsRuntime] | Out-Null; [Windows.Data.Xml.Dom.XmlDocument,Windows.Data.Xml.Dom,ContentType=WindowsRuntime] | Out-Null; $xml=New-Object Windows.Data.Xml.Dom.XmlDocument; $xml.LoadXml("+Quote(xml)+"); $toast=[Windows.UI.Notifications.ToastNotification]::new($xml); [Windows.UI.Notifications.ToastNotificationManager]::CreateToastNotifier("+Quote("com.priretro.desktop")+").Show($toast)";
+                string script="$ErrorActionPreference='Stop'; [Windows.UI.Notifications.ToastNotificationManager, Windows.UI.Notifications, ContentType=WindowsRuntime] | Out-Null; [Windows.Data.Xml.Dom.XmlDocument,Windows.Data.Xml.Dom,ContentType=WindowsRuntime] | Out-Null; $xml=New-Object Windows.Data.Xml.Dom.XmlDocument; $xml.LoadXml("+Quote(xml)+"); $toast=[Windows.UI.Notifications.ToastNotification]::new($xml); [Windows.UI.Notifications.ToastNotificationManager]::CreateToastNotifier("+Quote(Build.AppId)+").Show($toast)";
                 PowerShell(script,5000);
             } catch {}
         }
