@@ -108,7 +108,7 @@ internal sealed class Broker : IDisposable {
 			try{
 				client.Handle.ToInt64();
 				string expected=BrokerBuild.Development?PRODUCTION_CLIENT:Path.GetFullPath(Path.Combine(resources,"PrireTroNativeHost.exe"));
-				if((sessionOwner!=0&&(long)rawPid!=sessionOwner)||client.SessionId==0||!string.Equals(client.MainModule.FileName,expected,StringComparison.OrdinalIgnoreCase))throw new UnauthorizedAccessException();
+				if((sessionOwner!=0&&rawPid!=sessionOwner)||client.SessionId==0||!string.Equals(client.MainModule.FileName,expected,StringComparison.OrdinalIgnoreCase))throw new UnauthorizedAccessException();
 				string sid=null;
 				pipe.RunAsClient(new PipeStreamImpersonationWorker(delegate {
 					using(WindowsIdentity impersonated=WindowsIdentity.GetCurrent()){
@@ -120,8 +120,7 @@ internal sealed class Broker : IDisposable {
 					}));
 				if(sid==null)throw new UnauthorizedAccessException();
 				ownerSid=sid;
-				DateTime rawStart=client.StartTime;
-				long clientStart=rawStart.ToUniversalTime().Ticks;
+				long clientStart=client.StartTime.ToUniversalTime().Ticks;
 				if(owner!=null){
 					if(owner.Id!=client.Id||ownerStart!=clientStart)throw new UnauthorizedAccessException();
 				}

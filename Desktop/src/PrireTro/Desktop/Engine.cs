@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
+using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -60,7 +61,7 @@ namespace PrireTro.Desktop {
                     ClosePipe();
                     pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.Asynchronous, System.Security.Principal.TokenImpersonationLevel.Impersonation);
                     pipe.Connect(15000);
-                    var trace = Host.Trace<Dictionary<string, object>>("check-backend-identity", delegate {
+                    var data = Host.Trace<Dictionary<string, object>>("check-backend-identity", delegate {
                     uint serverPid;
                     // The pipe server's process id is checked before any data is exchanged, so
                     // nothing is sent until its executable or service identity matches the
@@ -87,7 +88,6 @@ namespace PrireTro.Desktop {
             }
             return identity;
                     });
-                    var data = trace;
                     // needsStopConfirmation starts out true when the backend already reports
                     // running, so Stop later refuses to quietly ignore an engine it cannot reach.
                     running = Convert.ToBoolean(data["running"]) && Convert.ToBoolean(data["posture"]); needsStopConfirmation = running;
@@ -126,8 +126,8 @@ namespace PrireTro.Desktop {
             if (!task.Wait(action == "start" || action == "stop" ? 65000 : 15000)) { ClosePipe(); throw new InvalidOperationException("ENGINE_REQUEST_TIMEOUT"); }
             // A null line means the server closed the pipe. Lines over 131072 characters are
             // rejected and the pipe closed, so a runaway reply cannot be parsed.
-            var line2 = task.Result; if (line2 == null || line2.Length > 131072) { ClosePipe(); throw new InvalidOperationException("ENGINE_DISCONNECTED"); }
-            var payload = Json.Obj(Json.Codec.DeserializeObject(line2));
+            var reply = task.Result; if (reply == null || reply.Length > 131072) { ClosePipe(); throw new InvalidOperationException("ENGINE_DISCONNECTED"); }
+            var payload = Json.Obj(Json.Codec.DeserializeObject(reply));
             // A reply whose id differs from the last request means the stream is out of step, so
             // the pipe is closed rather than reused, since every later read would be misaligned
             // too.
@@ -232,7 +232,7 @@ namespace PrireTro.Desktop {
                 // The metadata is saved only after the engine assigns the port, so the key matches
                 // the port that Forwards later reads back.
                 var metadata = Metadata(); var meta = new Dictionary<string, object>(input); meta["port"] = port; metadata[user + ":" + port] = meta; Host.Store.Write("forwards", metadata);
-                return System.Linq.Enumerable.First(Forwards(), delegate(object item) { return Convert.ToInt32(Json.Obj(item)["port"]) == port; });
+                return Forwards().First(delegate(object item) { return Convert.ToInt32(Json.Obj(item)["port"]) == port; });
             }
         }
         internal void DeleteForward(int port) { if (port < 1 || port > 65535) throw new InvalidOperationException("INVALID_PROXY_PORT"); lock (gate) { Request("/del_proxy?port=" + port); var metadata = Metadata(); metadata.Remove(user + ":" + port); Host.Store.Write("forwards", metadata); } }
@@ -246,8 +246,8 @@ namespace PrireTro.Desktop {
         /// Dynamic forwards are never released here. Other forwards are deleted unless their
         /// proxy_ip is in the keep list.
         /// </summary>
-        internal int ReleaseExcept(object ips) { var values = ips as object[]; if (values == null) throw new InvalidOperationException("INVALID_ARGUMENT"); var keep = new HashSet<string>(System.Linq.Enumerable.Select(values, Json.Text)); return DeleteMatching(delegate(Dictionary<string, object> value) { return Json.Str(value, "source", "") != "dynamic" && !keep.Contains(Json.Str(value, "proxy_ip", "")); }); }
-        int DeleteMatching(System.Func<Dictionary<string, object>, bool> predicate) { var ports = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(System.Linq.Enumerable.Where(System.Linq.Enumerable.Select(Forwards(), delegate(object item) { return Json.Obj(item); }), predicate), delegate(Dictionary<string, object> value) { return value["port"]; })); return DeleteForwards(ports); }
+        internal int ReleaseExcept(object ips) { var values = ips as object[]; if (values == null) throw new InvalidOperationException("INVALID_ARGUMENT"); var keep = new HashSet<string>(values.Select(Json.Text)); return DeleteMatching(delegate(Dictionary<string, object> value) { return Json.Str(value, "source", "") != "dynamic" && !keep.Contains(Json.Str(value, "proxy_ip", "")); }); }
+        int DeleteMatching(Func<Dictionary<string, object>, bool> predicate) { var ports = Forwards().Select(delegate(object item) { return Json.Obj(item); }).Where(predicate).Select(delegate(Dictionary<string, object> value) { return value["port"]; }).ToArray(); return DeleteForwards(ports); }
         internal string CheckProxy(Dictionary<string, object> input) {
             if (Json.Str(input, "source", "") != "dynamic" || Json.Str(input, "protocol", "") != "socks5") throw new InvalidOperationException("INVALID_PROXY_CHECK");
             lock (gate) {

@@ -373,7 +373,7 @@ namespace PrireTro.Desktop
                 Dictionary<string, Dictionary<string, object>> previous = applications.Select(Json.Obj).ToDictionary(app => Json.Str(app, "id", ""));
                 // Only entries that are new, newly enabled, or enabled with a changed
                 // executablePath are checked for installation and whitelist.
-                object[] changed = list.Cast<object>().Select(Json.Obj).Where(app => !previous.ContainsKey(Json.Str(app, "id", "")) || ((bool)app["enabled"] && (!(bool)previous[Json.Str(app, "id", "")]["enabled"] || Json.Str(app, "executablePath", "") != Json.Str(previous[Json.Str(app, "id", "")], "executablePath", "")))).ToArray();
+                object[] changed = list.Select(Json.Obj).Where(app => !previous.ContainsKey(Json.Str(app, "id", "")) || ((bool)app["enabled"] && (!(bool)previous[Json.Str(app, "id", "")]["enabled"] || Json.Str(app, "executablePath", "") != Json.Str(previous[Json.Str(app, "id", "")], "executablePath", "")))).ToArray();
                 if (changed.Length > 0)
                 {
                     // The merged output of Installed is discarded. The call only verifies that the

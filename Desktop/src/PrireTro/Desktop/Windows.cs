@@ -277,7 +277,7 @@ namespace PrireTro.Desktop {
             // reported.
             bool owned=ownership!=null&&Json.Str(ownership,"server","")==Json.Str(actual,"server","");
             bool selected=owned&&(bool)actual["enabled"];
-            return new{selected,backend=owned?"127.0.0.1":null,port=owned?(int?)Host.Proxy.RelayPort:null,
+            return new{selected,backend=owned?"127.0.0.1":null,port=owned?Host.Proxy.RelayPort:null,
                 certificateReady=(object)null,error=(object)null};
         }
         internal static void ApplyProxy(int port){
