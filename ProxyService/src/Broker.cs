@@ -18,7 +18,7 @@ using System.Web.Script.Serialization;
 
 namespace PrireTro.ProxyService {
 internal sealed class Broker : IDisposable {
-	private const string PRODUCTION_CLIENT="D:\\Projects\\obrozo_linker\\.local\\tauri-resources\\production\\PrireTroNativeHost.exe";
+	private const string DEVELOPMENT_CLIENT="D:\\Projects\\obrozo_linker\\.local\\tauri-resources\\production\\PrireTroNativeHost.exe";
 	private bool revoked;
         private readonly string pipeName;
         private readonly int sessionOwner;
@@ -45,7 +45,7 @@ internal sealed class Broker : IDisposable {
 		lastContact=DateTime.UtcNow;
 		if(sessionOwner!=0){
 			owner=Process.GetProcessById(sessionOwner);
-			if(owner.SessionId==0||!string.Equals(owner.MainModule.FileName,BrokerBuild.Development?PRODUCTION_CLIENT:Path.GetFullPath(Path.Combine(resources,"PrireTroNativeHost.exe")),StringComparison.OrdinalIgnoreCase)){owner.Dispose();owner=null;throw new UnauthorizedAccessException();}
+			if(owner.SessionId==0||!string.Equals(owner.MainModule.FileName,BrokerBuild.Development?DEVELOPMENT_CLIENT:Path.GetFullPath(Path.Combine(resources,"PrireTroNativeHost.exe")),StringComparison.OrdinalIgnoreCase)){owner.Dispose();owner=null;throw new UnauthorizedAccessException();}
 			ownerStart=owner.StartTime.ToUniversalTime().Ticks;
                 }
         }
@@ -107,7 +107,7 @@ internal sealed class Broker : IDisposable {
 			Process client=Process.GetProcessById((int)rawPid);
 			try{
 				client.Handle.ToInt64();
-				string expected=BrokerBuild.Development?PRODUCTION_CLIENT:Path.GetFullPath(Path.Combine(resources,"PrireTroNativeHost.exe"));
+				string expected=BrokerBuild.Development?DEVELOPMENT_CLIENT:Path.GetFullPath(Path.Combine(resources,"PrireTroNativeHost.exe"));
 				if((sessionOwner!=0&&rawPid!=sessionOwner)||client.SessionId==0||!string.Equals(client.MainModule.FileName,expected,StringComparison.OrdinalIgnoreCase))throw new UnauthorizedAccessException();
 				string sid=null;
 				pipe.RunAsClient(new PipeStreamImpersonationWorker(delegate {
