@@ -21,11 +21,7 @@ using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using PrireTro.Desktop;
-using Microsoft.CSharp.RuntimeBinder;
 using Microsoft.Win32;
-using BinderFlags = Microsoft.CSharp.RuntimeBinder.CSharpBinderFlags;
-using ArgumentInfoFlags = Microsoft.CSharp.RuntimeBinder.CSharpArgumentInfoFlags;
-using Binder = Microsoft.CSharp.RuntimeBinder.Binder;
 
 namespace PrireTro.Desktop {
     internal static class Windows {
